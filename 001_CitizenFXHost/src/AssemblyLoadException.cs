@@ -9,5 +9,10 @@ namespace CitizenFX.Host
         /// exception.
         /// </summary>
         public string AssemblyName { get; set; }
+
+        public AssemblyLoadException( string assemblyName, Exception innerException ) : base( "Failed to load assembly " + assemblyName, innerException )
+        {
+            AssemblyName = assemblyName;
+        }
     }
 }

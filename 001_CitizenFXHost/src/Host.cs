@@ -211,7 +211,7 @@ public static class Host
         {
             // The length arrives as an int and is reinterpreted as a uint for the buffer.
             var buffer = new ConstBuffer(eventData, (uint)eventDataLength);
-            script.OnEventMethod( eventName, eventSource, buffer.ToBuffer() );
+            script.OnEventMethod( eventName, eventSource, buffer.Read() );
         }
         catch ( Exception ex )
         {
@@ -220,6 +220,34 @@ public static class Host
         }
 
         return (uint)TriggerEventScriptResult.Ok;
+    }
+
+    /// <summary>
+    /// Calls the FuncRefCall() method defined in the entrypoint class.
+    /// </summary>
+    /// <param name="scriptPtr">A pointer to the script SDK instance.</param>
+    /// <param name="refId">The reference ID to call.</param>
+    /// <param name="args">The serialized arguments.</param>
+    /// <param name="res">Receives the serialized result, valid until the next call on this script or its stop.</param>
+    [UnmanagedCallersOnly( CallConvs = [typeof( System.Runtime.CompilerServices.CallConvCdecl )] )] // MUST be a uint because of something break when returning an enum.
+    public static unsafe uint InvokeFuncRefScript(IntPtr scriptPtr, uint refId, ConstBuffer args, ConstBuffer* res)
+    {
+        if ( !Scripts.TryGetValue( scriptPtr, out var script ) )
+        {
+            NativeApi.Log( "Script not found (invoke func ref).", NativeApi.LogLevel.LL_Error );
+            return (uint)InvokeFuncRefScriptResult.ScriptNotFound;
+        }
+
+        try
+        {
+            *res = script.InvokeFuncRef( refId, args.Read() );
+        }
+        catch ( Exception ex )
+        {
+            NativeApi.Log( $"Unhandled exception while invoking function reference {refId}: {ex}", NativeApi.LogLevel.LL_Error );
+            return (uint)InvokeFuncRefScriptResult.RuntimeException;
+        }
+        return (uint)InvokeFuncRefScriptResult.Ok;
     }
 
     /// <summary>
@@ -296,6 +324,13 @@ public static class Host
         InvalidParameters = 1,
         ScriptNotFound = 2,
         AssemblyNotFound = 3,
+        RuntimeException = 4,
+    }
+
+    private enum InvokeFuncRefScriptResult : uint
+    {
+        Ok = 0,
+        ScriptNotFound = 2,
         RuntimeException = 4,
     }
 

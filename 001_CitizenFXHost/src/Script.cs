@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.IO;
 using System.Security;
+using System.Runtime.InteropServices;
 
 using CitizenFX.Base;
 
@@ -41,6 +42,9 @@ class Script
     public Action<uint> FuncRefReleaseMethod = delegate (uint _) { };
     // Called when assemblies are loaded
     public Action<Assembly> ProcessAssemblyMethod = delegate (Assembly _) { };
+
+    // Keeps the last function reference result in place for the native caller
+    private GCHandle funcRefResult;
 
     public Script(string resourceName, IntPtr scriptPtr, NativeApi nativeApi)
     {
@@ -196,10 +200,28 @@ class Script
     }
 
     /// <summary>
+    /// Calls a function reference. The result stays pinned until the next call or the unload.
+    /// </summary>
+    public ConstBuffer InvokeFuncRef(uint refId, byte[] args)
+    {
+        var result = FuncRefCallMethod(refId, args) ?? Array.Empty<byte>();
+        FreeFuncRefResult();
+        funcRefResult = GCHandle.Alloc(result, GCHandleType.Pinned);
+        return new ConstBuffer(funcRefResult.AddrOfPinnedObject(), (uint)result.Length);
+    }
+
+    private void FreeFuncRefResult()
+    {
+        if (funcRefResult.IsAllocated)
+            funcRefResult.Free();
+    }
+
+    /// <summary>
     /// Only the load context is unloaded. Host has already removed this Script from its table.
     /// </summary>
     public void Unload()
     {
+        FreeFuncRefResult();
         // Unload AssemblyLoadContext
         context.Unload();
     }

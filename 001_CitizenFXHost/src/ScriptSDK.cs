@@ -51,4 +51,23 @@ class ScriptSDK
 		// The structure is copied once here, so later changes to the native table are not seen.
 		delegates = Marshal.PtrToStructure<Delegates>( scriptPtr );
 	}
+
+	/// <summary>
+	/// Reads a file of the resource, or returns null if it does not exist.
+	/// </summary>
+	public unsafe byte[] ReadFile( string path )
+	{
+		using var marshalledPath = new MarshalledString( path );
+		if ( delegates.DoesFileExist( ptr, marshalledPath.Ptr ) == 0 )
+		{
+			return null;
+		}
+
+		return delegates.GetFileData( ptr, marshalledPath.Ptr ).Read();
+	}
+
+	public unsafe bool IsServer()
+	{
+		return delegates.IsServer( ptr ) != 0;
+	}
 }

@@ -12,4 +12,9 @@ public class AssemblyLoadException : Exception
     /// Null when the failure is not tied to a single assembly.
     /// </summary>
     public string? AssemblyName { get; set; }
+
+    public AssemblyLoadException(string? assemblyName, Exception innerException) : base($"Failed to load assembly {assemblyName}", innerException)
+    {
+        AssemblyName = assemblyName;
+    }
 }

@@ -50,11 +50,11 @@ internal class ScriptAssemblyLoadContext : CasAssemblyLoader
     private static CasPolicy BuildPolicy(bool server)
     {
         var builder = new CasPolicyBuilder();
-        builder = builder.WithDefaultSandbox(server);
+        builder = SecurityPolicy.WithDefaultSandbox(builder);
         return builder.Build();
     }
 
-    protected override void InstrumentAssembly(AssemblyDefinition assembly)
+    protected override void InstrumentAssembly(AssemblyDefinition assembly, MemoryStream assemblyStream, int skipFlags)
     {
         // Base assemblies skip every check and all instrumentation.
         if (CitizenFX.Bootstrap.Bootstrap.IsBaseAssembly(new AssemblyName(assembly.Name.FullName))) {
@@ -96,7 +96,7 @@ internal class ScriptAssemblyLoadContext : CasAssemblyLoader
 
             // The checks run before base instrumentation so that a rejected assembly is never
             // rewritten.
-            base.InstrumentAssembly(assembly);
+            base.InstrumentAssembly(assembly, assemblyStream, skipFlags);
         }
         catch (Exception e)
         {

@@ -38,4 +38,26 @@ public class ScriptSDK
         // Copies the table once at construction, so later changes on the native side are not seen.
         delegates   = Marshal.PtrToStructure<Delegates>(scriptPtr);
     }
+
+    /// <summary>
+    /// Reads a file of the resource, or returns null if it does not exist.
+    /// </summary>
+    public unsafe byte[]? ReadFile(string path)
+    {
+        var pathPtr = Marshal.StringToCoTaskMemUTF8(path);
+        try {
+            if (delegates.DoesFileExist(ptr, pathPtr) == 0) {
+                return null;
+            }
+
+            return delegates.GetFileData(ptr, pathPtr).Read();
+        } finally {
+            Marshal.FreeCoTaskMem(pathPtr);
+        }
+    }
+
+    public unsafe bool IsServer()
+    {
+        return delegates.IsServer(ptr) != 0;
+    }
 }

@@ -8,7 +8,7 @@ namespace CitizenFX.Host.Security
 	/// produces travels through the builder argument and the value it returns. The method can be
 	/// applied to as many builders as needed.
 	/// </summary>
-	public static class SecurityPolicy
+	public static partial class SecurityPolicy
 	{
 		/// <summary>
 		/// Takes the builder as an ordinary parameter rather than as an extension method, so

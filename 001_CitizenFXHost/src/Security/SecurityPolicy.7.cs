@@ -5,7 +5,7 @@ namespace CitizenFX.Host.Security;
 /// <summary>
 /// Defines security policies for CAS.
 /// </summary>
-public static class SecurityPolicy
+public static partial class SecurityPolicy
 {
     /// <summary>
     /// This adds allowances to the policy builder it is given so sandboxed scripts can use the

@@ -23,7 +23,7 @@ namespace CitizenFX.Host.Security;
 /// <summary>
 /// Security policy configuration for CAS (Code Access Security) sandboxes.
 /// </summary>
-public static class SecurityPolicy
+public static partial class SecurityPolicy
 {
     /// <summary>
     /// Adds the networking allow-list to the given builder and returns the result of the last Allow
