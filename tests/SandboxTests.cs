@@ -40,6 +40,7 @@ public class SandboxTests
         // Where filters drop members from what a binding grants.
         Assert.False(policy.CanAccess(typeof(LambdaExpression).GetMethod(nameof(LambdaExpression.Compile), Type.EmptyTypes)!));
         Assert.False(policy.CanAccess(typeof(Delegate).GetMethod(nameof(Delegate.DynamicInvoke))!));
+        Assert.False(CanCall(typeof(Delegate), nameof(Delegate.CreateDelegate), typeof(Type), typeof(MethodInfo)));
         // Public bindings keep protected members closed; Protected ones open them.
         Assert.False(policy.CanAccess(typeof(Encoding).GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic, Type.EmptyTypes)!));
         Assert.True(policy.CanAccess(typeof(Exception).GetMethod("get_HResult")!));

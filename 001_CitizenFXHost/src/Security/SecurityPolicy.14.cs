@@ -105,8 +105,8 @@ public static partial class SecurityPolicy
             .Allow(new TypeBinding(typeof(GC), Accessibility.None)
                 .WithMethod("SuppressFinalize", Accessibility.Public)
                 .WithMethod("KeepAlive", Accessibility.Public))
-            // Delegates: creating and calling them, but not DynamicInvoke.
-            .Allow(new TypeBinding(typeof(Delegate), Accessibility.Public).Where(x => x.Name != nameof(Delegate.DynamicInvoke)))
+            // Delegates: creating and calling them, but not binding or invoking them by reflection.
+            .Allow(new TypeBinding(typeof(Delegate), Accessibility.Public).Where(x => x.Name != nameof(Delegate.DynamicInvoke) && x.Name != nameof(Delegate.CreateDelegate)))
             .Allow(new TypeBinding(typeof(MulticastDelegate), Accessibility.Protected))
             .Allow(new TypeBinding(typeof(Action), Accessibility.Public))
             .Allow(new TypeBinding(typeof(Action<>), Accessibility.Public))
