@@ -117,6 +117,8 @@ public class SandboxTests
         Assert.Equal(0u, server.StartScript("Json", Folder("json")));
         Assert.Contains("[info] Assembly Newtonsoft.Json 13.0.0.0 is excluded from sandboxing (SkipIlVerification, SkipCasVerification)", Log());
         Assert.Contains("""[info] Serialized {"Resource":"json","Words":["trusted","package"]}""", Log());
+        Assert.Equal(4u, server.TriggerEventScript("Json", "pid", "player1", []));
+        Assert.Contains("SecurityException: Assembly Json, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null may not access", Log());
         server.StopScript("Json");
     }
 

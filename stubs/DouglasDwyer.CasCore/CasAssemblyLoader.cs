@@ -25,7 +25,6 @@ public class CasAssemblyLoader : AssemblyLoadContext
     private readonly CasPolicy _policy;
     private readonly List<MemberInfo> _violations = [];
     private readonly HashSet<string?> _loading = [];
-    private bool _instrumented;
 
     public ReaderParameters ReaderParameters { get; } = new();
 
@@ -61,7 +60,9 @@ public class CasAssemblyLoader : AssemblyLoadContext
         };
         using (var definition = AssemblyDefinition.ReadAssembly(assemblyStream, parameters))
         {
-            _instrumented = false;
+            // Loads that instrumenting starts (of the resource's own references) add checks of
+            // their own, which only costs this assembly a rewrite.
+            var checks = _violations.Count;
             _loading.Add(definition.Name.Name);
             try
             {
@@ -71,7 +72,7 @@ public class CasAssemblyLoader : AssemblyLoadContext
             {
                 _loading.Remove(definition.Name.Name);
             }
-            if (_instrumented)
+            if (_violations.Count > checks)
             {
                 var instrumented = new MemoryStream();
                 var instrumentedSymbols = symbolStream == null ? null : new MemoryStream();
@@ -161,7 +162,6 @@ public class CasAssemblyLoader : AssemblyLoadContext
                 il.InsertAfter(start, il.Create(OpCodes.Call, report));
                 il.InsertAfter(start, il.Create(OpCodes.Ldc_I4, _violations.Count));
                 _violations.Add(member);
-                _instrumented = true;
             }
             body.OptimizeMacros();
         }
