@@ -15,10 +15,7 @@ public class HostTests
     public void InitSdkInitialisesInteropAndStopRuntimeReportsOk(string host, string initialized)
     {
         var server = new Example.NativeServer(host, true);
-        lock (Example.NativeServer.Log)
-        {
-            Example.NativeServer.Log.Clear();
-        }
+        ClearLog();
 
         Assert.Equal(0u, server.InitSdk());
         Assert.Contains(initialized, Log());

@@ -26,11 +26,16 @@ public static class Resources
     {
         var server = new NativeServer(host, sandboxing);
         Assert.Equal(0u, server.InitSdk());
+        ClearLog();
+        return server;
+    }
+
+    public static void ClearLog()
+    {
         lock (NativeServer.Log)
         {
             NativeServer.Log.Clear();
         }
-        return server;
     }
 
     public static string Log()
