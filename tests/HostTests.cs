@@ -32,6 +32,7 @@ public class HostTests
 
         Assert.Equal(0u, server.StartScript("Sample", Folder("sample")));
         Assert.Contains("[info] Initialize: 5 words, 29 letters, longest 'sandboxed', 35 bytes packed", Log());
+        Assert.Contains("[info] Initialize arguments: assembly, nativeApi, ", Log());
         Assert.DoesNotContain("tried to call restricted", Log());
         server.StopScript("Sample");
     }

@@ -46,6 +46,9 @@ public class SandboxTests
         Assert.True(policy.CanAccess(typeof(Exception).GetMethod("get_HResult")!));
         // An assembly binding reaches the types its assembly forwards.
         Assert.True(CanCall(typeof(List<>), nameof(List<int>.Add), typeof(List<>).GetGenericArguments()[0]));
+        // foreach reaches the collection interfaces.
+        Assert.True(CanCall(typeof(IEnumerable<>), nameof(IEnumerable<int>.GetEnumerator)), host);
+        Assert.True(CanCall(typeof(IDictionary<,>), "get_Keys"), host);
     }
 
     [Theory]

@@ -24,12 +24,23 @@ public static class Entrypoint
         var longest = MessagePackSerializer.Deserialize<List<string>>(packed).OrderByDescending(word => word.Length).First();
         var total = CountLettersAsync(words).GetAwaiter().GetResult();
         Log($"Initialize: {words.Count} words, {total} letters, longest '{longest}', {packed.Length} bytes packed");
+        var keys = new List<string>();
+        foreach (var key in args.Keys)
+        {
+            keys.Add(key);
+        }
+        Log($"Initialize arguments: {string.Join(", ", keys)}");
     }
 
     private static async Task<int> CountLettersAsync(IEnumerable<string> words)
     {
         await Task.Yield();
-        return words.Sum(word => word.Length);
+        var letters = 0;
+        foreach (var word in words)
+        {
+            letters += word.Length;
+        }
+        return letters;
     }
 
     public static void Tick() => Log($"Tick {++_ticks}");
