@@ -81,6 +81,36 @@ public class SandboxTests
     }
 
     [Theory]
+    [InlineData(Server)]
+    [InlineData(Client)]
+    public void VirtualCallRunsWhenTheReceiversImplementationIsGranted(string host)
+    {
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, "receiver");
+        var server = Start(host);
+        server.StartScript("Sample", Folder("sample"));
+
+        // Stream.Read and MemberInfo.Name are not granted; FileStream's and RuntimeType's are.
+        Assert.Equal(0u, server.TriggerEventScript("Sample", "file", "player1", Encoding.UTF8.GetBytes(file)));
+        Assert.Contains("[info] Read 8 bytes into a Byte[]", Log());
+        server.StopScript("Sample");
+    }
+
+    [Theory]
+    [InlineData(Server)]
+    [InlineData(Client)]
+    public void VirtualCallFailsWhenTheReceiversImplementationIsDenied(string host)
+    {
+        var server = Start(host);
+        server.StartScript("Sample", Folder("sample"));
+
+        Assert.Equal(4u, server.TriggerEventScript("Sample", "field", "player1", []));
+        Assert.Contains("SecurityException: Assembly Sample, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null may not access System.Object GetValue(System.Object) of System.Reflection.RtFieldInfo", Log());
+        Assert.DoesNotContain("Ticks", Log());
+        server.StopScript("Sample");
+    }
+
+    [Theory]
     [InlineData(Server, "Unsafe", "Failed to load assembly Unsafe: Unverifiable code is not allowed. Defined at System.Int32 CitizenFX.Core.Entrypoint::Poke(System.Int32*)")]
     [InlineData(Client, "Unsafe", "Failed to load assembly Unsafe: Unsafe assemblies are not allowed.")]
     [InlineData(Server, "PInvoke", "Failed to load assembly PInvoke: P/Invoke is not allowed. Defined at System.Int32 CitizenFX.Core.Entrypoint::getpid() (PInvoke.dll)")]

@@ -1,6 +1,7 @@
 // Stand-in for the sandbox library DouglasDwyer.CasCore, which is not available from a package
 // registry here: a small replacement written from the hosts' calls.
 
+using System.Collections.Concurrent;
 using System.Reflection;
 using System.Runtime.Loader;
 using DouglasDwyer.JitIlVerification;
@@ -13,7 +14,8 @@ namespace DouglasDwyer.CasCore;
 /// <summary>
 /// Loads assemblies into a sandbox: each one is verified, and every access it makes to a member
 /// outside this loader that the policy does not grant is preceded by a call that reports the
-/// violation to <see cref="ViolationHandler"/>.
+/// violation to <see cref="ViolationHandler"/>. A virtual call is decided, when it runs, by the
+/// implementation the receiver dispatches to.
 /// </summary>
 public class CasAssemblyLoader : AssemblyLoadContext
 {
@@ -21,10 +23,12 @@ public class CasAssemblyLoader : AssemblyLoadContext
     private const int SkipCasVerification = 2;
 
     private static readonly MethodInfo ReportViolationMethod = typeof(CasAssemblyLoader).GetMethod(nameof(ReportViolation))!;
+    private static readonly MethodInfo CheckReceiverMethod = typeof(CasAssemblyLoader).GetMethod(nameof(CheckReceiver))!;
 
     private readonly CasPolicy _policy;
     private readonly List<MemberInfo> _violations = [];
     private readonly HashSet<string?> _loading = [];
+    private readonly ConcurrentDictionary<(int Member, Type Receiver), MethodInfo?> _dispatched = new();
 
     public ReaderParameters ReaderParameters { get; } = new();
 
@@ -122,10 +126,71 @@ public class CasAssemblyLoader : AssemblyLoadContext
         loader.ViolationHandler.OnViolation(assembly, loader._violations[member]);
     }
 
+    /// <summary>
+    /// Called by instrumented code just before a virtual call whose declared member its policy
+    /// denies: the call goes on if the implementation the receiver dispatches to is its own or
+    /// granted. The decision is kept per call site and receiver type.
+    /// </summary>
+    public static void CheckReceiver(object? receiver, RuntimeTypeHandle caller, int member)
+    {
+        if (receiver == null)
+        {
+            return;
+        }
+        var assembly = Type.GetTypeFromHandle(caller)!.Assembly;
+        var loader = (CasAssemblyLoader)GetLoadContext(assembly)!;
+        var denied = loader._dispatched.GetOrAdd((member, receiver.GetType()), key =>
+        {
+            var implementation = Implementation((MethodInfo)loader._violations[key.Member], key.Receiver);
+            return GetLoadContext(implementation.DeclaringType!.Assembly) == loader || loader._policy.CanAccess(implementation) ? null : implementation;
+        });
+        if (denied != null)
+        {
+            loader.ViolationHandler.OnViolation(assembly, denied);
+        }
+    }
+
+    /// <summary>
+    /// The method that a virtual call of the declared member runs on an object of the receiver type.
+    /// </summary>
+    private static MethodInfo Implementation(MethodInfo declared, Type receiver)
+    {
+        const BindingFlags instance = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly;
+        var type = declared.DeclaringType!;
+        if (!type.IsInterface)
+        {
+            // The most derived override of the slot the declared member takes.
+            var slot = declared.GetBaseDefinition();
+            for (var candidate = receiver; candidate != null; candidate = candidate.BaseType)
+            {
+                var implementation = candidate.GetMethods(instance).FirstOrDefault(method => method.GetBaseDefinition() is var definition
+                    && definition.MetadataToken == slot.MetadataToken && definition.Module == slot.Module);
+                if (implementation != null)
+                {
+                    return implementation;
+                }
+            }
+        }
+        else if (receiver.IsSZArray && type.IsGenericType)
+        {
+            // Single-dimension arrays take their generic interface members from SZArrayHelper.
+            return typeof(Array).Assembly.GetType("System.SZArrayHelper")!.GetMethods(instance).FirstOrDefault(method => method.Name == declared.Name) ?? declared;
+        }
+        else
+        {
+            foreach (var map in receiver.GetInterfaces().Where(implemented => (implemented.IsGenericType ? implemented.GetGenericTypeDefinition() : implemented) == type).Select(receiver.GetInterfaceMap))
+            {
+                return map.TargetMethods[Array.FindIndex(map.InterfaceMethods, method => method.MetadataToken == declared.MetadataToken)];
+            }
+        }
+        return declared;
+    }
+
     private void InsertChecks(ModuleDefinition module)
     {
         var own = new Dictionary<string, bool>();
         var report = module.ImportReference(ReportViolationMethod);
+        var checkReceiver = module.ImportReference(CheckReceiverMethod);
         var moduleType = module.GetType("<Module>");
 
         foreach (var method in module.GetTypes().SelectMany(type => type.Methods).Where(method => method.HasBody))
@@ -148,22 +213,81 @@ public class CasAssemblyLoader : AssemblyLoadContext
                     continue;
                 }
 
-                // The first instruction of the access (with its prefixes) becomes the check, so
-                // branches and handlers that lead to the access lead to the check.
                 var start = instruction;
                 while (start.Previous is { OpCode.OpCodeType: OpCodeType.Prefix })
                 {
                     start = start.Previous;
                 }
+                var check = new List<Instruction>();
+                var arguments = new List<VariableDefinition>();
+                var virtualCall = instruction.OpCode.Code is Code.Callvirt or Code.Ldvirtftn && member is MethodInfo { IsVirtual: true, IsFinal: false };
+                if (virtualCall)
+                {
+                    // The receiver lies under the call's arguments, which wait in locals while it
+                    // is checked. After constrained. it is a managed pointer, loaded and boxed.
+                    var callee = (MethodReference)instruction.Operand;
+                    foreach (var parameter in instruction.OpCode.Code == Code.Callvirt ? callee.Parameters : [])
+                    {
+                        arguments.Insert(0, new VariableDefinition(ArgumentType(parameter.ParameterType, callee)));
+                        body.Variables.Add(arguments[0]);
+                    }
+                    check.AddRange(arguments.Select(argument => il.Create(OpCodes.Stloc, argument)));
+                    check.Add(il.Create(OpCodes.Dup));
+                    if (start.OpCode.Code == Code.Constrained)
+                    {
+                        check.Add(il.Create(OpCodes.Ldobj, (TypeReference)start.Operand));
+                        check.Add(il.Create(OpCodes.Box, (TypeReference)start.Operand));
+                    }
+                }
+                check.Add(il.Create(OpCodes.Ldtoken, moduleType));
+                check.Add(il.Create(OpCodes.Ldc_I4, _violations.Count));
+                check.Add(il.Create(OpCodes.Call, virtualCall ? checkReceiver : report));
+                check.AddRange(arguments.AsEnumerable().Reverse().Select(argument => il.Create(OpCodes.Ldloc, argument)));
+                _violations.Add(member);
+
+                // The first instruction of the access (with its prefixes) becomes the check's
+                // first, so branches and handlers that lead to the access lead to the check.
                 var moved = il.Create(OpCodes.Nop);
                 (moved.OpCode, moved.Operand) = (start.OpCode, start.Operand);
-                (start.OpCode, start.Operand) = (OpCodes.Ldtoken, moduleType);
-                il.InsertAfter(start, moved);
-                il.InsertAfter(start, il.Create(OpCodes.Call, report));
-                il.InsertAfter(start, il.Create(OpCodes.Ldc_I4, _violations.Count));
-                _violations.Add(member);
+                (start.OpCode, start.Operand) = (check[0].OpCode, check[0].Operand);
+                var last = start;
+                foreach (var next in check.Skip(1).Append(moved))
+                {
+                    il.InsertAfter(last, next);
+                    last = next;
+                }
             }
             body.OptimizeMacros();
+        }
+    }
+
+    /// <summary>
+    /// The type of a call's argument in the caller: the callee's generic parameters give way to
+    /// the arguments the call site names.
+    /// </summary>
+    private static TypeReference ArgumentType(TypeReference type, MethodReference callee)
+    {
+        switch (type)
+        {
+            case GenericParameter { Type: GenericParameterType.Type } parameter when callee.DeclaringType is GenericInstanceType declaring:
+                return declaring.GenericArguments[parameter.Position];
+            case GenericParameter { Type: GenericParameterType.Method } parameter when callee is GenericInstanceMethod method:
+                return method.GenericArguments[parameter.Position];
+            case ArrayType array:
+                return new ArrayType(ArgumentType(array.ElementType, callee), array.Rank);
+            case ByReferenceType byReference:
+                return new ByReferenceType(ArgumentType(byReference.ElementType, callee));
+            case GenericInstanceType generic:
+                var instance = new GenericInstanceType(generic.ElementType);
+                foreach (var argument in generic.GenericArguments)
+                {
+                    instance.GenericArguments.Add(ArgumentType(argument, callee));
+                }
+                return instance;
+            case IModifierType modified:
+                return ArgumentType(modified.ElementType, callee);
+            default:
+                return type;
         }
     }
 

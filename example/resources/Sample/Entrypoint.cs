@@ -60,6 +60,18 @@ public static class Entrypoint
                 break;
             case "throw":
                 throw new InvalidOperationException(payload);
+            // Virtual calls are decided by the member that runs: FileStream's Read and RuntimeType's
+            // Name are granted, RtFieldInfo's GetValue is not.
+            case "file":
+                using (var stream = new FileStream(payload, FileMode.Open))
+                {
+                    var buffer = new byte[64];
+                    Log($"Read {stream.Read(buffer, 0, buffer.Length)} bytes into a {buffer.GetType().Name}");
+                }
+                break;
+            case "field":
+                Log($"Ticks {typeof(Entrypoint).GetField(nameof(_ticks), BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)}");
+                break;
         }
     }
 
