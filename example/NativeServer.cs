@@ -69,15 +69,7 @@ public sealed unsafe class NativeServer
 
     public uint InitSdk(bool debugLogs = true)
     {
-        var runtimePath = Marshal.StringToCoTaskMemUTF8(RuntimeEnvironment.GetRuntimeDirectory());
-        try
-        {
-            return _initSdk(0, _nativeApi, runtimePath, debugLogs ? (byte)1 : (byte)0);
-        }
-        finally
-        {
-            Marshal.FreeCoTaskMem(runtimePath);
-        }
+        return WithStrings([RuntimeEnvironment.GetRuntimeDirectory()], strings => _initSdk(0, _nativeApi, strings[0], debugLogs ? (byte)1 : (byte)0));
     }
 
     public uint StopRuntime() => _stopRuntime(0);
