@@ -1,3 +1,4 @@
+using System.Runtime.Loader;
 using System.Text;
 using Xunit;
 using static Tests.Resources;
@@ -43,11 +44,14 @@ public class HostTests
     public void StartScriptCodes(string host)
     {
         var server = Start(host);
+        var contexts = AssemblyLoadContext.All.Count(context => context.Name == "Hinted");
 
         Assert.Equal(3u, server.StartScript("Missing", Folder("sample")));
         // An assembly without an entrypoint; Sample, which its hint names, is not beside it.
         Assert.Equal(2u, server.StartScript("Hinted", CopyToNewFolder(Path.Combine(Folder("sample"), "Hinted.dll"))));
         Assert.Contains("Cannot find Entrypoint class", Log());
+        // The failed start unloaded the context it had loaded Hinted into.
+        Assert.True(AssemblyLoadContext.All.Count(context => context.Name == "Hinted") <= contexts);
     }
 
     [Theory]

@@ -1,12 +1,19 @@
 extern alias host001;
 extern alias host002;
 
+using System.Data;
+using System.Data.Common;
 using System.Diagnostics;
+using System.Formats.Tar;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Reflection.PortableExecutable;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using DouglasDwyer.CasCore;
+using MessagePack.Internal;
+using MessagePack.Resolvers;
 using Xunit;
 using static Tests.Resources;
 
@@ -49,6 +56,25 @@ public class SandboxTests
         // foreach reaches the collection interfaces.
         Assert.True(CanCall(typeof(IEnumerable<>), nameof(IEnumerable<int>.GetEnumerator)), host);
         Assert.True(CanCall(typeof(IDictionary<,>), "get_Keys"), host);
+        // Members that create host types by name, reach host files or certificate stores, or copy
+        // raw memory stay closed, beside the overloads that do not.
+        Assert.False(CanCall(typeof(CryptoConfig), nameof(CryptoConfig.CreateFromName), typeof(string), typeof(object[])));
+        Assert.False(CanCall(typeof(Aes), nameof(Aes.Create), typeof(string)));
+        Assert.True(CanCall(typeof(Aes), nameof(Aes.Create)));
+        Assert.False(CanCall(typeof(X509Store), nameof(X509Store.Add), typeof(X509Certificate2)));
+        Assert.True(CanCall(typeof(X509Store), nameof(X509Store.Open), typeof(OpenFlags)));
+        Assert.False(CanCall(typeof(TarEntry), nameof(TarEntry.ExtractToFile), typeof(string), typeof(bool)));
+        Assert.False(policy.CanAccess(typeof(TarEntry).GetMethod("ExtractRelativeToDirectory", BindingFlags.Instance | BindingFlags.NonPublic)!));
+        Assert.False(CanCall(typeof(TarWriter), nameof(TarWriter.WriteEntry), typeof(string), typeof(string)));
+        Assert.True(CanCall(typeof(TarWriter), nameof(TarWriter.WriteEntry), typeof(TarEntry)));
+        Assert.False(CanCall(typeof(DataSet), nameof(DataSet.WriteXml), typeof(string)));
+        Assert.False(CanCall(typeof(DataTable), nameof(DataTable.ReadXml), typeof(string)));
+        Assert.True(CanCall(typeof(DataSet), nameof(DataSet.WriteXml), typeof(Stream)));
+        Assert.False(CanCall(typeof(DbProviderFactories), nameof(DbProviderFactories.GetFactory), typeof(string)));
+        Assert.False(policy.CanAccess(typeof(TypelessContractlessStandardResolver).GetField(nameof(TypelessContractlessStandardResolver.Options))!));
+        Assert.False(policy.CanAccess(typeof(StandardResolverAllowPrivate).GetField(nameof(StandardResolverAllowPrivate.Options))!));
+        Assert.False(policy.CanAccess(typeof(UnsafeMemory64).GetMethod(nameof(UnsafeMemory64.WriteRaw8))!));
+        Assert.True(policy.CanAccess(typeof(StandardResolver).GetField(nameof(StandardResolver.Options))!));
     }
 
     [Theory]

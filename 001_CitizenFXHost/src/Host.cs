@@ -108,8 +108,10 @@ public static class Host
             var result = script.Initialize( _sdkPtr, _nativeApiPtr, path );
             if ( result != 0 )
             {
-                // A failed start drops the entry, so a later call builds a fresh Script.
+                // A failed start drops the entry and unloads its context, so a later call builds a
+                // fresh Script.
                 Scripts.Remove( scriptPtr );
+                script.Unload();
                 return result;
             }
         }

@@ -101,28 +101,28 @@ namespace CitizenFX.Host
             return null;
         }
 
+        /// <summary>
+        /// The stream is left open: Cecil reads method bodies and other deferred parts from it
+        /// after the assembly is returned.
+        /// </summary>
         public AssemblyDefinition Resolve(AssemblyNameReference name)
         {
-            using ( var assemblyStream = ResolveAssembly( name.Name, out _, out _, true ) )
-            {
-                if (assemblyStream == null)
-                    return null;
+            var assemblyStream = ResolveAssembly( name.Name, out _, out _, true );
+            if (assemblyStream == null)
+                return null;
 
-                // Passing this resolver lets the resolved assembly's own references resolve the
-                // same way.
-                return AssemblyDefinition.ReadAssembly(assemblyStream, new ReaderParameters() { AssemblyResolver = this });
-            }
+            // Passing this resolver lets the resolved assembly's own references resolve the
+            // same way.
+            return AssemblyDefinition.ReadAssembly(assemblyStream, new ReaderParameters() { AssemblyResolver = this });
         }
 
         public AssemblyDefinition Resolve(AssemblyNameReference name, ReaderParameters parameters)
         {
-            using ( var assemblyStream = ResolveAssembly( name.Name, out _, out _, true ) )
-            {
-                if (assemblyStream == null)
-                    return null;
+            var assemblyStream = ResolveAssembly( name.Name, out _, out _, true );
+            if (assemblyStream == null)
+                return null;
 
-                return AssemblyDefinition.ReadAssembly(assemblyStream, parameters);
-            }
+            return AssemblyDefinition.ReadAssembly(assemblyStream, parameters);
         }
 
         public void AddBasePath(string path)

@@ -19,7 +19,10 @@ namespace CitizenFX.Host.Security
         /// Adds to the given builder one allow entry for each serialization library type that
         /// sandboxed scripts may use, and returns the result of the last Allow in the chain.
         /// Callers should keep building from that returned value. Every entry uses
-        /// Accessibility.Protected, which opens the public and protected members of the named type.
+        /// Accessibility.Protected, which opens the public and protected members of the named type,
+        /// except the typeless resolvers and formatters (which create any type a payload names),
+        /// the resolvers that reach private members and the unchecked memory helpers: those use
+        /// Accessibility.None, which opens none of their members.
         /// Reader and writer structs, serializer and options, resolvers, formatters, the two core
         /// interfaces and the library's exceptions are all covered by this one method.
         /// </summary>
@@ -59,9 +62,9 @@ namespace CitizenFX.Host.Security
 .Allow(new TypeBinding(typeof(MessagePack.Resolvers.DynamicEnumResolver), Accessibility.Protected))
 .Allow(new TypeBinding(typeof(MessagePack.Resolvers.DynamicGenericResolver), Accessibility.Protected))
 .Allow(new TypeBinding(typeof(MessagePack.Resolvers.DynamicObjectResolver), Accessibility.Protected))
-.Allow(new TypeBinding(typeof(MessagePack.Resolvers.DynamicObjectResolverAllowPrivate), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(MessagePack.Resolvers.DynamicObjectResolverAllowPrivate), Accessibility.None))
 .Allow(new TypeBinding(typeof(MessagePack.Resolvers.DynamicContractlessObjectResolver), Accessibility.Protected))
-.Allow(new TypeBinding(typeof(MessagePack.Resolvers.DynamicContractlessObjectResolverAllowPrivate), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(MessagePack.Resolvers.DynamicContractlessObjectResolverAllowPrivate), Accessibility.None))
 .Allow(new TypeBinding(typeof(MessagePack.Resolvers.DynamicUnionResolver), Accessibility.Protected))
 .Allow(new TypeBinding(typeof(MessagePack.Resolvers.ExpandoObjectResolver), Accessibility.Protected))
 .Allow(new TypeBinding(typeof(MessagePack.Resolvers.NativeDateTimeResolver), Accessibility.Protected))
@@ -71,20 +74,20 @@ namespace CitizenFX.Host.Security
 .Allow(new TypeBinding(typeof(MessagePack.Resolvers.SourceGeneratedFormatterResolver), Accessibility.Protected))
 .Allow(new TypeBinding(typeof(MessagePack.Resolvers.StandardResolver), Accessibility.Protected))
 .Allow(new TypeBinding(typeof(MessagePack.Resolvers.ContractlessStandardResolver), Accessibility.Protected))
-.Allow(new TypeBinding(typeof(MessagePack.Resolvers.StandardResolverAllowPrivate), Accessibility.Protected))
-.Allow(new TypeBinding(typeof(MessagePack.Resolvers.ContractlessStandardResolverAllowPrivate), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(MessagePack.Resolvers.StandardResolverAllowPrivate), Accessibility.None))
+.Allow(new TypeBinding(typeof(MessagePack.Resolvers.ContractlessStandardResolverAllowPrivate), Accessibility.None))
 .Allow(new TypeBinding(typeof(MessagePack.Resolvers.StaticCompositeResolver), Accessibility.Protected))
-.Allow(new TypeBinding(typeof(MessagePack.Resolvers.TypelessContractlessStandardResolver), Accessibility.Protected))
-.Allow(new TypeBinding(typeof(MessagePack.Resolvers.TypelessObjectResolver), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(MessagePack.Resolvers.TypelessContractlessStandardResolver), Accessibility.None))
+.Allow(new TypeBinding(typeof(MessagePack.Resolvers.TypelessObjectResolver), Accessibility.None))
 .Allow(new TypeBinding(typeof(MessagePack.Internal.AutomataDictionary), Accessibility.Protected))
 .Allow(new TypeBinding(typeof(MessagePack.Internal.AutomataKeyGen), Accessibility.Protected))
 .Allow(new TypeBinding(typeof(MessagePack.Internal.ByteArrayStringHashTable), Accessibility.Protected))
 .Allow(new TypeBinding(typeof(MessagePack.Internal.CodeGenHelpers), Accessibility.Protected))
 .Allow(new TypeBinding(typeof(MessagePack.Internal.GeneratedAssemblyMessagePackResolverAttribute), Accessibility.Protected))
 .Allow(new TypeBinding(typeof(MessagePack.Internal.RuntimeTypeHandleEqualityComparer), Accessibility.Protected))
-.Allow(new TypeBinding(typeof(MessagePack.Internal.UnsafeMemory32), Accessibility.Protected))
-.Allow(new TypeBinding(typeof(MessagePack.Internal.UnsafeMemory64), Accessibility.Protected))
-.Allow(new TypeBinding(typeof(MessagePack.Internal.UnsafeMemory), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(MessagePack.Internal.UnsafeMemory32), Accessibility.None))
+.Allow(new TypeBinding(typeof(MessagePack.Internal.UnsafeMemory64), Accessibility.None))
+.Allow(new TypeBinding(typeof(MessagePack.Internal.UnsafeMemory), Accessibility.None))
 .Allow(new TypeBinding(typeof(MessagePack.ImmutableCollection.FrozenDictionaryFormatter<,>), Accessibility.Protected))
 .Allow(new TypeBinding(typeof(MessagePack.ImmutableCollection.FrozenSetFormatter<>), Accessibility.Protected))
 .Allow(new TypeBinding(typeof(MessagePack.ImmutableCollection.ImmutableArrayFormatter<>), Accessibility.Protected))
@@ -235,8 +238,8 @@ namespace CitizenFX.Host.Security
 .Allow(new TypeBinding(typeof(MessagePack.Formatters.TupleFormatter<,,,,,>), Accessibility.Protected))
 .Allow(new TypeBinding(typeof(MessagePack.Formatters.TupleFormatter<,,,,,,>), Accessibility.Protected))
 .Allow(new TypeBinding(typeof(MessagePack.Formatters.TupleFormatter<,,,,,,,>), Accessibility.Protected))
-.Allow(new TypeBinding(typeof(MessagePack.Formatters.ForceTypelessFormatter<>), Accessibility.Protected))
-.Allow(new TypeBinding(typeof(MessagePack.Formatters.TypelessFormatter), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(MessagePack.Formatters.ForceTypelessFormatter<>), Accessibility.None))
+.Allow(new TypeBinding(typeof(MessagePack.Formatters.TypelessFormatter), Accessibility.None))
 .Allow(new TypeBinding(typeof(MessagePack.Formatters.NativeGuidFormatter), Accessibility.Protected))
 .Allow(new TypeBinding(typeof(MessagePack.Formatters.NativeDecimalFormatter), Accessibility.Protected))
 .Allow(new TypeBinding(typeof(MessagePack.Formatters.ValueTupleFormatter<>), Accessibility.Protected))

@@ -1,3 +1,4 @@
+using System.Reflection;
 using DouglasDwyer.CasCore;
 
 namespace CitizenFX.Host.Security;
@@ -8,7 +9,8 @@ namespace CitizenFX.Host.Security;
 public static partial class SecurityPolicy
 {
     /// <summary>
-    /// Allows the user script to use the cryptography and X.509 certificate types, including their public and protected members.
+    /// Allows the user script to use the cryptography and X.509 certificate types, including their public and protected members,
+    /// less the factories that create an object by name and the members that add to or remove from a certificate store.
     /// </summary>
     public static CasPolicyBuilder WithSandboxedSystemCryptography(CasPolicyBuilder builder)
     {
@@ -69,7 +71,7 @@ public static partial class SecurityPolicy
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.SP800108HmacCounterKdf), Accessibility.Protected))
 
 // Allow type System.Security.Cryptography.Aes.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.Aes), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.Aes), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.AesCcm.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.AesCcm), Accessibility.Protected))
@@ -90,7 +92,7 @@ public static partial class SecurityPolicy
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.AsnEncodedDataEnumerator), Accessibility.Protected))
 
 // Allow type System.Security.Cryptography.AsymmetricAlgorithm.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.AsymmetricAlgorithm), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.AsymmetricAlgorithm), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.AsymmetricKeyExchangeDeformatter.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.AsymmetricKeyExchangeDeformatter), Accessibility.Protected))
@@ -165,7 +167,7 @@ public static partial class SecurityPolicy
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.CngUIProtectionLevels), Accessibility.Protected))
 
 // Allow type System.Security.Cryptography.CryptoConfig.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.CryptoConfig), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.CryptoConfig), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.CryptographicOperations.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.CryptographicOperations), Accessibility.Protected))
@@ -189,10 +191,10 @@ public static partial class SecurityPolicy
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.DeriveBytes), Accessibility.Protected))
 
 // Allow type System.Security.Cryptography.DES.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.DES), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.DES), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.DSA.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.DSA), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.DSA), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.DSAParameters.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.DSAParameters), Accessibility.Protected))
@@ -213,7 +215,7 @@ public static partial class SecurityPolicy
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.ECCurve), Accessibility.Protected))
 
 // Allow type System.Security.Cryptography.ECDiffieHellman.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.ECDiffieHellman), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.ECDiffieHellman), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.ECDiffieHellmanKeyDerivationFunction.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.ECDiffieHellmanKeyDerivationFunction), Accessibility.Protected))
@@ -222,7 +224,7 @@ public static partial class SecurityPolicy
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.ECDiffieHellmanPublicKey), Accessibility.Protected))
 
 // Allow type System.Security.Cryptography.ECDsa.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.ECDsa), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.ECDsa), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.ECKeyXmlFormat.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.ECKeyXmlFormat), Accessibility.Protected))
@@ -234,7 +236,7 @@ public static partial class SecurityPolicy
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.ECPoint), Accessibility.Protected))
 
 // Allow type System.Security.Cryptography.HashAlgorithm.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.HashAlgorithm), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.HashAlgorithm), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.HashAlgorithmName.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.HashAlgorithmName), Accessibility.Protected))
@@ -243,7 +245,7 @@ public static partial class SecurityPolicy
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.HKDF), Accessibility.Protected))
 
 // Allow type System.Security.Cryptography.HMAC.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.HMAC), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.HMAC), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.HMACMD5.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.HMACMD5), Accessibility.Protected))
@@ -279,7 +281,7 @@ public static partial class SecurityPolicy
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.IncrementalHash), Accessibility.Protected))
 
 // Allow type System.Security.Cryptography.KeyedHashAlgorithm.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.KeyedHashAlgorithm), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.KeyedHashAlgorithm), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.KeyNumber.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.KeyNumber), Accessibility.Protected))
@@ -303,7 +305,7 @@ public static partial class SecurityPolicy
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.MaskGenerationMethod), Accessibility.Protected))
 
 // Allow type System.Security.Cryptography.MD5.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.MD5), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.MD5), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.MD5CryptoServiceProvider.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.MD5CryptoServiceProvider), Accessibility.Protected))
@@ -342,13 +344,13 @@ public static partial class SecurityPolicy
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.PKCS1MaskGenerationMethod), Accessibility.Protected))
 
 // Allow type System.Security.Cryptography.RandomNumberGenerator.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.RandomNumberGenerator), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.RandomNumberGenerator), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.RC2.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.RC2), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.RC2), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.Rijndael.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.Rijndael), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.Rijndael), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.RijndaelManaged.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.RijndaelManaged), Accessibility.Protected))
@@ -360,7 +362,7 @@ public static partial class SecurityPolicy
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.RNGCryptoServiceProvider), Accessibility.Protected))
 
 // Allow type System.Security.Cryptography.RSA.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.RSA), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.RSA), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.RSAEncryptionPadding.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.RSAEncryptionPadding), Accessibility.Protected))
@@ -396,7 +398,7 @@ public static partial class SecurityPolicy
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.RSASignaturePaddingMode), Accessibility.Protected))
 
 // Allow type System.Security.Cryptography.SHA1.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.SHA1), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.SHA1), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.SHA1CryptoServiceProvider.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.SHA1CryptoServiceProvider), Accessibility.Protected))
@@ -405,7 +407,7 @@ public static partial class SecurityPolicy
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.SHA1Managed), Accessibility.Protected))
 
 // Allow type System.Security.Cryptography.SHA256.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.SHA256), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.SHA256), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.SHA256CryptoServiceProvider.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.SHA256CryptoServiceProvider), Accessibility.Protected))
@@ -414,7 +416,7 @@ public static partial class SecurityPolicy
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.SHA256Managed), Accessibility.Protected))
 
 // Allow type System.Security.Cryptography.SHA384.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.SHA384), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.SHA384), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.SHA384CryptoServiceProvider.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.SHA384CryptoServiceProvider), Accessibility.Protected))
@@ -423,7 +425,7 @@ public static partial class SecurityPolicy
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.SHA384Managed), Accessibility.Protected))
 
 // Allow type System.Security.Cryptography.SHA512.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.SHA512), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.SHA512), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.SHA512CryptoServiceProvider.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.SHA512CryptoServiceProvider), Accessibility.Protected))
@@ -453,10 +455,10 @@ public static partial class SecurityPolicy
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.SlhDsaOpenSsl), Accessibility.Protected))
 
 // Allow type System.Security.Cryptography.SymmetricAlgorithm.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.SymmetricAlgorithm), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.SymmetricAlgorithm), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.TripleDES.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.TripleDES), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.TripleDES), Accessibility.Protected).Where(x => !CreatesByName(x)))
 
 // Allow type System.Security.Cryptography.DSACng.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.DSACng), Accessibility.Protected))
@@ -666,7 +668,7 @@ public static partial class SecurityPolicy
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.X509Certificates.X509SignatureGenerator), Accessibility.Protected))
 
 // Allow type System.Security.Cryptography.X509Certificates.X509Store.
-.Allow(new TypeBinding(typeof(System.Security.Cryptography.X509Certificates.X509Store), Accessibility.Protected))
+.Allow(new TypeBinding(typeof(System.Security.Cryptography.X509Certificates.X509Store), Accessibility.Protected).Where(x => x.Name is not ("Add" or "AddRange" or "Remove" or "RemoveRange")))
 
 // Allow type System.Security.Cryptography.X509Certificates.X509SubjectAlternativeNameExtension.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.X509Certificates.X509SubjectAlternativeNameExtension), Accessibility.Protected))
@@ -679,5 +681,15 @@ public static partial class SecurityPolicy
 
 // Allow type System.Security.Cryptography.X509Certificates.X509VerificationFlags.
 .Allow(new TypeBinding(typeof(System.Security.Cryptography.X509Certificates.X509VerificationFlags), Accessibility.Protected));
+    }
+
+    /// <summary>
+    /// Whether the member creates an object from a name: CryptoConfig creates any public type the
+    /// name gives, and the algorithms' Create(string) hands the name on to it.
+    /// </summary>
+    private static bool CreatesByName(MemberInfo member)
+    {
+        return member.Name == nameof(System.Security.Cryptography.CryptoConfig.CreateFromName)
+            || member is MethodInfo { Name: "Create" } method && method.GetParameters() is [{ ParameterType: var parameter }] && parameter == typeof(string);
     }
 }

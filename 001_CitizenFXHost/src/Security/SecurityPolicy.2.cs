@@ -7,8 +7,8 @@ namespace CitizenFX.Host.Security
 	public static partial class SecurityPolicy
 	{
 		/// <summary>
-		/// Grants the ASN.1 and tar format types to scripts. The ASN.1 types are bound at Public
-		/// accessibility, while the tar types are bound at Private.
+		/// Grants the ASN.1 and tar format types to scripts, bound at Public accessibility. The tar
+		/// members that extract an entry to a file or write an entry from a file, by path, stay closed.
 		/// </summary>
 		public static CasPolicyBuilder WithSandboxedFormats(CasPolicyBuilder builder)
 		{
@@ -22,17 +22,18 @@ namespace CitizenFX.Host.Security
 				.Allow(new TypeBinding(typeof(System.Formats.Asn1.AsnWriter), Accessibility.Public))
 				.Allow(new TypeBinding(typeof(System.Formats.Asn1.TagClass), Accessibility.Public))
 				.Allow(new TypeBinding(typeof(System.Formats.Asn1.UniversalTagNumber), Accessibility.Public))
-				.Allow(new TypeBinding(typeof(System.Formats.Tar.PosixTarEntry), Accessibility.Private))
-				.Allow(new TypeBinding(typeof(System.Formats.Tar.V7TarEntry), Accessibility.Private))
-				.Allow(new TypeBinding(typeof(System.Formats.Tar.TarEntry), Accessibility.Private))
-				.Allow(new TypeBinding(typeof(System.Formats.Tar.TarEntryFormat), Accessibility.Private))
-				.Allow(new TypeBinding(typeof(System.Formats.Tar.UstarTarEntry), Accessibility.Private))
-				.Allow(new TypeBinding(typeof(System.Formats.Tar.GnuTarEntry), Accessibility.Private))
-				.Allow(new TypeBinding(typeof(System.Formats.Tar.PaxGlobalExtendedAttributesTarEntry), Accessibility.Private))
-				.Allow(new TypeBinding(typeof(System.Formats.Tar.PaxTarEntry), Accessibility.Private))
-				.Allow(new TypeBinding(typeof(System.Formats.Tar.TarEntryType), Accessibility.Private))
-				.Allow(new TypeBinding(typeof(System.Formats.Tar.TarReader), Accessibility.Private))
-				.Allow(new TypeBinding(typeof(System.Formats.Tar.TarWriter), Accessibility.Private))
+				.Allow(new TypeBinding(typeof(System.Formats.Tar.PosixTarEntry), Accessibility.Public))
+				.Allow(new TypeBinding(typeof(System.Formats.Tar.V7TarEntry), Accessibility.Public))
+				.Allow(new TypeBinding(typeof(System.Formats.Tar.TarEntry), Accessibility.Public).Where(x => x.Name != nameof(System.Formats.Tar.TarEntry.ExtractToFile) && x.Name != nameof(System.Formats.Tar.TarEntry.ExtractToFileAsync)))
+				.Allow(new TypeBinding(typeof(System.Formats.Tar.TarEntryFormat), Accessibility.Public))
+				.Allow(new TypeBinding(typeof(System.Formats.Tar.UstarTarEntry), Accessibility.Public))
+				.Allow(new TypeBinding(typeof(System.Formats.Tar.GnuTarEntry), Accessibility.Public))
+				.Allow(new TypeBinding(typeof(System.Formats.Tar.PaxGlobalExtendedAttributesTarEntry), Accessibility.Public))
+				.Allow(new TypeBinding(typeof(System.Formats.Tar.PaxTarEntry), Accessibility.Public))
+				.Allow(new TypeBinding(typeof(System.Formats.Tar.TarEntryType), Accessibility.Public))
+				.Allow(new TypeBinding(typeof(System.Formats.Tar.TarReader), Accessibility.Public))
+				.Allow(new TypeBinding(typeof(System.Formats.Tar.TarWriter), Accessibility.Public)
+					.Where(x => !(x is MethodInfo { Name: nameof(System.Formats.Tar.TarWriter.WriteEntry) or nameof(System.Formats.Tar.TarWriter.WriteEntryAsync) } method && method.GetParameters()[0].ParameterType == typeof(string))))
 				;
 		}
 

@@ -1,3 +1,4 @@
+using System.Reflection;
 using DouglasDwyer.CasCore;
 
 namespace CitizenFX.Host.Security;
@@ -23,6 +24,8 @@ public static partial class SecurityPolicy
         // and DbProviderFactory, and override or call their protected members. If one entry is
         // narrowed to public, subclasses of that type written in a script lose the protected
         // members declared on it.
+        // DataSet and DataTable leave out their XML read and write overloads that open a file by
+        // name.
         return builder
             .Allow(new TypeBinding(typeof(System.Data.DataReaderExtensions), Accessibility.Protected))
             .Allow(new TypeBinding(typeof(System.Data.UpdateStatus), Accessibility.Protected))
@@ -65,10 +68,10 @@ public static partial class SecurityPolicy
             .Allow(new TypeBinding(typeof(System.Data.DataRowVersion), Accessibility.Protected))
             .Allow(new TypeBinding(typeof(System.Data.DataRowView), Accessibility.Protected))
             .Allow(new TypeBinding(typeof(System.Data.SerializationFormat), Accessibility.Protected))
-            .Allow(new TypeBinding(typeof(System.Data.DataSet), Accessibility.Protected))
+            .Allow(new TypeBinding(typeof(System.Data.DataSet), Accessibility.Protected).Where(x => !OpensXmlFile(x)))
             .Allow(new TypeBinding(typeof(System.Data.DataSetDateTime), Accessibility.Protected))
             .Allow(new TypeBinding(typeof(System.Data.DataSysDescriptionAttribute), Accessibility.Protected))
-            .Allow(new TypeBinding(typeof(System.Data.DataTable), Accessibility.Protected))
+            .Allow(new TypeBinding(typeof(System.Data.DataTable), Accessibility.Protected).Where(x => !OpensXmlFile(x)))
             .Allow(new TypeBinding(typeof(System.Data.DataTableExtensions), Accessibility.Protected))
             .Allow(new TypeBinding(typeof(System.Data.DataTableClearEventArgs), Accessibility.Protected))
             .Allow(new TypeBinding(typeof(System.Data.DataTableClearEventHandler), Accessibility.Protected))
@@ -180,7 +183,9 @@ public static partial class SecurityPolicy
             .Allow(new TypeBinding(typeof(System.Data.Common.DbParameter), Accessibility.Protected))
             .Allow(new TypeBinding(typeof(System.Data.Common.DbParameterCollection), Accessibility.Protected))
             .Allow(new TypeBinding(typeof(System.Data.Common.DbProviderFactory), Accessibility.Protected))
-            .Allow(new TypeBinding(typeof(System.Data.Common.DbProviderFactories), Accessibility.Protected))
+            // The provider registry loads provider types by name and hands out the host's providers,
+            // so it is bound at None and grants none of its members.
+            .Allow(new TypeBinding(typeof(System.Data.Common.DbProviderFactories), Accessibility.None))
             .Allow(new TypeBinding(typeof(System.Data.Common.DbProviderSpecificTypePropertyAttribute), Accessibility.Protected))
             .Allow(new TypeBinding(typeof(System.Data.Common.DbTransaction), Accessibility.Protected))
             .Allow(new TypeBinding(typeof(System.Data.Common.GroupByBehavior), Accessibility.Protected))
@@ -191,5 +196,14 @@ public static partial class SecurityPolicy
             .Allow(new TypeBinding(typeof(System.Data.Common.SchemaTableColumn), Accessibility.Protected))
             .Allow(new TypeBinding(typeof(System.Data.Common.SchemaTableOptionalColumn), Accessibility.Protected))
             .Allow(new TypeBinding(typeof(System.Data.Common.SupportedJoinOperators), Accessibility.Protected));
+    }
+
+    /// <summary>
+    /// Whether the member is an XML read or write overload that takes a file name.
+    /// </summary>
+    private static bool OpensXmlFile(MemberInfo member)
+    {
+        return member is MethodInfo { Name: "ReadXml" or "ReadXmlSchema" or "WriteXml" or "WriteXmlSchema" } method
+            && method.GetParameters()[0].ParameterType == typeof(string);
     }
 }
