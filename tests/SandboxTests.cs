@@ -14,6 +14,7 @@ using System.Text;
 using DouglasDwyer.CasCore;
 using MessagePack.Internal;
 using MessagePack.Resolvers;
+using Mono.Cecil;
 using Xunit;
 using static Tests.Resources;
 
@@ -147,6 +148,29 @@ public class SandboxTests
 
         Assert.Equal(3u, server.StartScript(resource, Folder(resource.ToLowerInvariant())));
         Assert.Contains(message, Log());
+    }
+
+    [Theory]
+    [InlineData(Server)]
+    [InlineData(Client)]
+    public void PInvokeInANestedTypeIsRefused(string host)
+    {
+        var folder = CopyToNewFolder();
+        using (var assembly = AssemblyDefinition.ReadAssembly(Path.Combine(Folder("pinvoke"), "PInvoke.dll")))
+        {
+            var entrypoint = assembly.MainModule.GetType("CitizenFX.Core.Entrypoint");
+            var native = new TypeDefinition("", "Native", Mono.Cecil.TypeAttributes.NestedAssembly | Mono.Cecil.TypeAttributes.Abstract | Mono.Cecil.TypeAttributes.Sealed, assembly.MainModule.TypeSystem.Object);
+            entrypoint.NestedTypes.Add(native);
+            var getpid = entrypoint.Methods.Single(method => method.IsPInvokeImpl);
+            entrypoint.Methods.Remove(getpid);
+            getpid.IsAssembly = true;
+            native.Methods.Add(getpid);
+            assembly.Write(Path.Combine(folder, "PInvoke.dll"));
+        }
+        var server = Start(host);
+
+        Assert.Equal(3u, server.StartScript("PInvoke", folder));
+        Assert.Contains("Failed to load assembly PInvoke: P/Invoke is not allowed. Defined at System.Int32 CitizenFX.Core.Entrypoint/Native::getpid() (PInvoke.dll)", Log());
     }
 
     [Theory]

@@ -126,6 +126,7 @@ public class Script
             
             // Initialize is the only required method; every other hook may be absent.
             if (!FindMethod("Initialize", ref initializeMethod, critical: true)) {
+                context.Unload();
                 return 2;
             }
             

@@ -67,7 +67,7 @@ internal class ScriptAssemblyLoadContext : CasAssemblyLoader
             {
                 var moduleDescriptor = $" ({assembly.MainModule.Name})";
 
-                foreach (var type in module.Types)
+                foreach (var type in module.GetAllTypes())
                 {
                     foreach (var method in type.Methods)
                     {

@@ -101,7 +101,8 @@ internal class ScriptAssemblyResolver : IAssemblyResolver
     public AssemblyDefinition Resolve(AssemblyNameReference name)
     {
         // Cecil's own resolution during analysis always uses the runtime and base lookups first.
-        using var stream = ResolveAssembly(name.Name, out _, out _, forAnalysis: true);
+        // The stream stays open, since Cecil reads method bodies from it after this returns.
+        var stream = ResolveAssembly(name.Name, out _, out _, forAnalysis: true);
 
         if (stream == null) {
             return null;
@@ -115,7 +116,7 @@ internal class ScriptAssemblyResolver : IAssemblyResolver
 
     public AssemblyDefinition Resolve(AssemblyNameReference name, ReaderParameters parameters)
     {
-        using var stream = ResolveAssembly(name.Name, out _, out _, forAnalysis: true);
+        var stream = ResolveAssembly(name.Name, out _, out _, forAnalysis: true);
 
         if (stream == null) {
             return null;
