@@ -16,9 +16,4 @@ public enum Accessibility
     /// <summary>Every member.</summary>
     Private = 3,
     All = 4,
-
-    NONE = None,
-    PUBLIC = Public,
-    PublicMembersVisible = Public,
-    AllMembersVisible = Private,
 }
