@@ -7,12 +7,12 @@ namespace CitizenFX.Host
 {
     class ScriptAssemblyResolver : IAssemblyResolver
     {
-        private ScriptSDK l;
+        private ScriptSDK _sdk;
         private readonly List<string> basePaths;
 
         public ScriptAssemblyResolver( ScriptSDK sdk )
         {
-            l = sdk;
+            _sdk = sdk;
             basePaths = new List<string>();
         }
 
@@ -28,7 +28,7 @@ namespace CitizenFX.Host
         {
             path = path.Replace( '\\', '/' );
 
-            var bytes = l.ReadFile( path );
+            var bytes = _sdk.ReadFile( path );
             if ( bytes == null || bytes.Length <= 0 )
             {
                 return null;
@@ -38,7 +38,7 @@ namespace CitizenFX.Host
         }
 
         /// <summary>
-        /// Attempts to find a fallback assembly matching the given name, if no fallback assembly is ound returns a regular mono stream for that assembly
+        /// Attempts to find a fallback assembly matching the given name, if no fallback assembly is found returns a regular mono stream for that assembly
         /// </summary>
         public Stream ResolveAssembly(string name, out bool isBase, out bool isFallback, bool forAnalysis = false)
         {
