@@ -106,7 +106,7 @@ public static class Host
             }
 
             var result = script.Initialize( _sdkPtr, _nativeApiPtr, path );
-            if ( result != 0 )
+            if ( result != (uint)StartScriptResult.Ok )
             {
                 // A failed start drops the entry and unloads its context, so a later call builds a
                 // fresh Script.
@@ -295,7 +295,7 @@ public static class Host
     };
 
     /// <summary>
-    /// Internal so Script.Initialize can return these codes. Its success value of 0 matches Ok.
+    /// Internal so Script.Initialize can return these codes.
     /// </summary>
     internal enum StartScriptResult : uint
     {

@@ -172,7 +172,7 @@ class Script
             ProcessAssemblyMethod(assembly);
 
             // return
-            return 0;
+            return (uint)Host.StartScriptResult.Ok;
         }
         catch (Exception ex)
         {
