@@ -119,7 +119,7 @@ class Script
             assembly = context.LoadAssembly(Path.GetFileNameWithoutExtension(path));
             if (assembly == null)
             {
-                _nativeApi.Log($"Failed to load assembly for "+path, NativeApi.LogLevel.LL_Error);
+                _nativeApi.Log("Failed to load assembly for "+path, NativeApi.LogLevel.LL_Error);
                 return ((uint)Host.StartScriptResult.AssemblyNotFound);
             }
 
@@ -128,22 +128,20 @@ class Script
             // assemblies and run ProcessAssembly.
             if (!initialized)
             {
-                var allAssemblies = context.Assemblies;
                 // Uses the first assembly in the context's set that defines
                 // CitizenFX.Core.Entrypoint.
-                entrypoint = allAssemblies.Select(e => e.GetType("CitizenFX.Core.Entrypoint", false))
+                entrypoint = context.Assemblies.Select(e => e.GetType("CitizenFX.Core.Entrypoint", false))
                     .FirstOrDefault(e => e != null);
                 if (entrypoint == null)
                 {
-                    _nativeApi.Log($"Cannot find Entrypoint class in " + path, NativeApi.LogLevel.LL_Error);
+                    _nativeApi.Log("Cannot find Entrypoint class in " + path, NativeApi.LogLevel.LL_Error);
                     return ((uint)Host.StartScriptResult.EntrypointNotFound);
                 }
 
                 Action<IDictionary<string, object>> initMethod = null;
-                var findInitMethodSuccess = FindMethod("Initialize", ref initMethod, true);
-                if (!findInitMethodSuccess)
+                if (!FindMethod("Initialize", ref initMethod, true))
                 {
-                    _nativeApi.Log($"Cannot find init method in " + entrypoint, NativeApi.LogLevel.LL_Error);
+                    _nativeApi.Log("Cannot find init method in " + entrypoint, NativeApi.LogLevel.LL_Error);
                     return ((uint)Host.StartScriptResult.EntrypointNotFound);
                 }
 

@@ -46,8 +46,7 @@ public class Script
 
     private Type[] GetDelegateTypes<T>() where T: Delegate
     {
-        var delegateMethod = typeof(T).GetMethod("Invoke");
-        return delegateMethod.GetParameters().Select(p => p.ParameterType).ToArray();
+        return typeof(T).GetMethod("Invoke").GetParameters().Select(p => p.ParameterType).ToArray();
     }
 
     /// <summary>
@@ -101,11 +100,9 @@ public class Script
             // block.
             assembly.GetTypes();
             
-            var assemblies = context.Assemblies;
-            
             // Takes the first loaded assembly that defines CitizenFX.Core.Entrypoint; which one
             // wins depends on the set's enumeration order.
-            entrypoint = assemblies.Select(e => e.GetType("CitizenFX.Core.Entrypoint", throwOnError: false)).FirstOrDefault(e => e != null);
+            entrypoint = context.Assemblies.Select(e => e.GetType("CitizenFX.Core.Entrypoint", throwOnError: false)).FirstOrDefault(e => e != null);
             baseEntrypoint = baseAssembly?.GetType("CitizenFX.Base.BaseEntrypoint", throwOnError: false);
 
             if (entrypoint == null) {

@@ -88,14 +88,7 @@ internal class ScriptAssemblyResolver : IAssemblyResolver
     
     public Stream? ResolvePdb(string name)
     {
-        var stream = GetFileAsStream(Path.Join(_basePath, name + ".pdb"));
-        
-        if (stream != null)
-        {
-            return stream;
-        }
-
-        return null;
+        return GetFileAsStream(Path.Join(_basePath, name + ".pdb"));
     }
 
     public AssemblyDefinition Resolve(AssemblyNameReference name)
